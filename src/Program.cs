@@ -123,6 +123,7 @@ public sealed class MizanServiceHost : ServiceBase
     }
 
     readonly ConcurrentDictionary<string, NamedPipeServerStream> clients = new ConcurrentDictionary<string, NamedPipeServerStream>();
+    readonly ConcurrentDictionary<string, Task> writes = new ConcurrentDictionary<string, Task>();
     readonly object inputLock = new object();
     readonly TaskCompletionSource<bool> ready = new TaskCompletionSource<bool>();
     Process backend;
@@ -232,14 +233,20 @@ public sealed class MizanServiceHost : ServiceBase
                 NamedPipeServerStream client;
                 // Replies for connections that have already been removed are dropped silently.
                 if (!clients.TryGetValue(id, out client)) continue;
-                if (item.ContainsKey("close")) client.Dispose();
+                // Each connection's writes and close run in order on its own chain, so a client
+                // that stops reading holds up only its own replies, never this loop.
+                Task queued = writes.GetOrAdd(id, Task.FromResult(true));
+                if (item.ContainsKey("close")) writes[id] = queued.ContinueWith(delegate { client.Dispose(); });
                 else
                 {
                     byte[] data = Encoding.UTF8.GetBytes(Json().Serialize(item["message"]) + "\n");
                     // Locking on the stream serializes writes to one client. A failed write
                     // disposes it, which ends that client's read loop and its cleanup.
-                    try { lock (client) { client.Write(data, 0, data.Length); client.Flush(); } }
-                    catch { client.Dispose(); }
+                    writes[id] = queued.ContinueWith(delegate
+                    {
+                        try { lock (client) { client.Write(data, 0, data.Length); client.Flush(); } }
+                        catch { client.Dispose(); }
+                    });
                 }
             }
         }
@@ -296,6 +303,8 @@ public sealed class MizanServiceHost : ServiceBase
                         // stream. The backend is told about the close last.
                         NamedPipeServerStream _;
                         clients.TryRemove(id, out _);
+                        Task __;
+                        writes.TryRemove(id, out __);
                         pipe.Dispose();
                         Send(id, "close", null);
                     }

@@ -1,7 +1,12 @@
 using System;
+using System.Collections.Concurrent;
+using System.Collections.Generic;
+using System.Diagnostics;
 using System.IO;
+using System.IO.Pipes;
 using System.Linq;
 using System.Reflection;
+using System.Threading.Tasks;
 using Microsoft.Win32;
 using Xunit;
 
@@ -90,6 +95,54 @@ public class HostTests
         Assert.Equal("partial", Call("ReadLine", reader, 10));
         Assert.Null(Call("ReadLine", reader, 5));
         Assert.Throws<IOException>(() => Call("ReadLine", new StringReader("abcdef\n"), 5));
+    }
+
+    [Fact]
+    public async Task ReadBackendKeepsRelayingWhileOneClientStopsReading()
+    {
+        // The backend's output holds 4 MiB and a close for a client that does not read yet, then
+        // one reply for another client.
+        string output = Path.GetTempFileName();
+        File.WriteAllText(output, string.Concat(Enumerable.Range(0, 64).Select(i => "{\"connection\":\"stalled\",\"message\":\"" + i + new string('x', 65536) + "\"}\n")) + "{\"connection\":\"stalled\",\"close\":true}\n{\"connection\":\"live\",\"message\":\"hi\"}\n");
+        var host = new MizanServiceHost();
+        var fields = BindingFlags.NonPublic | BindingFlags.Instance;
+        // The flag keeps the end of the output from stopping a service that never ran.
+        typeof(MizanServiceHost).GetField("stopping", fields).SetValue(host, true);
+        var clients = (ConcurrentDictionary<string, NamedPipeServerStream>)typeof(MizanServiceHost).GetField("clients", fields).GetValue(host);
+        var readers = new Dictionary<string, StreamReader>();
+        foreach (string id in new[] { "stalled", "live" })
+        {
+            string name = "test-" + Guid.NewGuid();
+            var server = new NamedPipeServerStream(name, PipeDirection.InOut, 1, PipeTransmissionMode.Byte, PipeOptions.Asynchronous, 65536, 65536);
+            var client = new NamedPipeClientStream(".", name, PipeDirection.InOut);
+            client.Connect(5000);
+            server.WaitForConnection();
+            clients[id] = server;
+            readers[id] = new StreamReader(client);
+        }
+        var start = new ProcessStartInfo("cat", "\"" + output + "\"") { UseShellExecute = false, RedirectStandardOutput = true };
+        using (var backend = Process.Start(start))
+        {
+            typeof(MizanServiceHost).GetField("backend", fields).SetValue(host, backend);
+            var relay = Task.Run(() => typeof(MizanServiceHost).GetMethod("ReadBackend", fields).Invoke(host, null));
+            try
+            {
+                var reply = readers["live"].ReadLineAsync();
+                Assert.Same(reply, await Task.WhenAny(reply, Task.Delay(10000)));
+                Assert.Equal("\"hi\"", await reply);
+                // Once the stalled client reads, its frames arrive whole and in order, and the
+                // backend's close comes after them.
+                for (int i = 0; i < 64; i++) Assert.Equal("\"" + i + new string('x', 65536) + "\"", readers["stalled"].ReadLine());
+                Assert.Null(readers["stalled"].ReadLine());
+                await relay;
+            }
+            finally
+            {
+                foreach (var stream in clients.Values) stream.Dispose();
+                foreach (var reader in readers.Values) reader.Dispose();
+                File.Delete(output);
+            }
+        }
     }
 
     [Fact]
