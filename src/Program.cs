@@ -94,20 +94,20 @@ public sealed class MizanServiceHost : ServiceBase
     static byte[] WrappingKey()
     {
         string file = Path.Combine(Root, "Data", "secrets", "service-wrapping-key.dpapi");
-        byte[] scope = Encoding.UTF8.GetBytes("com.mizan.weighbridge.wrapping-key-v1");
+        byte[] entropy = Encoding.UTF8.GetBytes("com.mizan.weighbridge.wrapping-key-v1");
         if (File.Exists(file))
         {
             byte[] sealed_ = File.ReadAllBytes(file);
             // A sealed 32-byte key is far smaller than 8 KiB, so a larger file is rejected before
             // DPAPI parses it.
             if (sealed_.Length > 8192) throw new IOException("Invalid service wrapping-key file");
-            byte[] key = System.Security.Cryptography.ProtectedData.Unprotect(sealed_, scope, System.Security.Cryptography.DataProtectionScope.CurrentUser);
+            byte[] key = System.Security.Cryptography.ProtectedData.Unprotect(sealed_, entropy, System.Security.Cryptography.DataProtectionScope.CurrentUser);
             if (key.Length != 32) throw new IOException("Invalid service wrapping key");
             return key;
         }
         byte[] random = new byte[32];
         using (var rng = System.Security.Cryptography.RandomNumberGenerator.Create()) rng.GetBytes(random);
-        byte[] useraccessSealed = System.Security.Cryptography.ProtectedData.Protect(random, scope, System.Security.Cryptography.DataProtectionScope.CurrentUser);
+        byte[] sealedKey = System.Security.Cryptography.ProtectedData.Protect(random, entropy, System.Security.Cryptography.DataProtectionScope.CurrentUser);
         // The key is written to a side file, flushed to disk, and only then moved into place. A
         // crash therefore never leaves a truncated key file under the real name. File.Move throws
         // if the target already exists.
@@ -115,7 +115,7 @@ public sealed class MizanServiceHost : ServiceBase
         if (File.Exists(pending)) File.Delete(pending);
         using (var stream = new FileStream(pending, FileMode.CreateNew, FileAccess.Write, FileShare.None))
         {
-            stream.Write(useraccessSealed, 0, useraccessSealed.Length);
+            stream.Write(sealedKey, 0, sealedKey.Length);
             stream.Flush(true);
         }
         File.Move(pending, file);
@@ -174,9 +174,9 @@ public sealed class MizanServiceHost : ServiceBase
         Task.Run(delegate { string line; while ((line = ReadLine(backend.StandardError, MaxLine)) != null) Log(line); });
         // The key is sent as the first stdin frame, before any client can connect, and the local
         // copy is zeroed whether or not the write succeeds.
-        byte[] wk = WrappingKey();
-        try { WriteBackend(new { wrappingKey = Convert.ToBase64String(wk), dataRoot = Path.Combine(Root, "Data"), ownerToken = Path.Combine(Root, "Setup", "owner-token") }); }
-        finally { Array.Clear(wk, 0, wk.Length); }
+        byte[] key = WrappingKey();
+        try { WriteBackend(new { wrappingKey = Convert.ToBase64String(key), dataRoot = Path.Combine(Root, "Data"), ownerToken = Path.Combine(Root, "Setup", "owner-token") }); }
+        finally { Array.Clear(key, 0, key.Length); }
         // The wait below is 120 s, so the SCM is asked for the same extra time to avoid marking
         // the start as hung.
         RequestAdditionalTime(120000);
