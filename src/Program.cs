@@ -50,7 +50,7 @@ public sealed class MizanServiceHost : ServiceBase
     // Shared framing and protected-secret helpers.
     static JavaScriptSerializer Json()
     {
-        return new JavaScriptSerializer { MaxJsonLength = 64 * 1024 * 1024, RecursionLimit = 64 };
+        return new JavaScriptSerializer { MaxJsonLength = MaxIpc, RecursionLimit = 64 };
     }
 
     static string Root
@@ -142,7 +142,7 @@ public sealed class MizanServiceHost : ServiceBase
         // The backend, its wrapping key and the pipe owner all assume the virtual service account,
         // so start is refused under any other identity.
         if (!WindowsIdentity.GetCurrent().User.Equals(ServiceSid))
-            throw new System.UnauthorizedAccessException("Run under NT SERVICE\\MizanService");
+            throw new UnauthorizedAccessException("Run under NT SERVICE\\MizanService");
         string exe = Path.Combine(Install, "Mizan.exe");
         string entry = Path.Combine(Install, "resources", "app.asar", "out", "main", "service.cjs");
         var start = new ProcessStartInfo(exe, "\"" + entry + "\"")
